@@ -220,7 +220,7 @@ namespace Dravirix
         {
             try
             {
-                Harmony.CreateAndPatchAll(patchClass, Id);
+                new Harmony(Id).CreateClassProcessor(patchClass).Patch();
                 Logger.LogInfo("[CDQB] patch group applied: " + patchClass.Name);
 
                 bool verified = true;

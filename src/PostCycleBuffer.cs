@@ -551,6 +551,8 @@ namespace Dravirix
             MeasureHands(w, hand, body, dt);
             w.FinalDrift = Quaternion.Angle(obj.transform.rotation, targetRot);
             if (w.FinalDrift > w.PeakDrift) w.PeakDrift = w.FinalDrift;
+            float gunAngular = rb.angularVelocity.magnitude * Mathf.Rad2Deg;
+            if (gunAngular > w.GunPeakAngular) w.GunPeakAngular = gunAngular;
 
             // flatEnd marks the end of full-strength hold; for example a Duration of 0.6 and
             // RampOut of 0.2 gives 0.4, and FlatDrift stops updating after that point.
@@ -596,7 +598,7 @@ namespace Dravirix
             if (caughtUp || capReached)
             {
                 Close(id);
-                if (_s.Debug) LogSummary(obj, w, caughtUp ? "caught up" : "tail cap over");
+                if (_s.Debug) LogSummary(obj, w, w.EndReason + ", " + (caughtUp ? "caught up" : "tail cap over"));
             }
         }
 
