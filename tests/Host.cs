@@ -102,6 +102,26 @@ namespace Dravirix.Tests
             return Rifle.RootRigidbody.angularVelocity.magnitude * Mathf.Rad2Deg;
         }
 
+        /// <summary>Runs physics steps until no window is open; returns how many ran.</summary>
+        public int RunOut()
+        {
+            int steps = 0;
+            while (PostCycleBuffer.ActiveWindows > 0 && steps < 1000)
+            {
+                Step();
+                steps++;
+            }
+            return steps;
+        }
+
+        /// <summary>A child object of the rifle, for the scripts that a gun mod puts on it.</summary>
+        public GameObject AddChild()
+        {
+            GameObject child = new GameObject("BoltScripts");
+            child.transform.parent = Rifle.transform;
+            return child;
+        }
+
         private static FVRViveHand MakeHand(string name)
         {
             FVRViveHand hand = new GameObject(name).AddComponent<FVRViveHand>();

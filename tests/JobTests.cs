@@ -121,8 +121,7 @@ namespace Dravirix.Tests
         public void Stabilisers_AreTakenOverForTheWindowAndHandedBack()
         {
             Rig rig = new Rig();
-            GameObject child = new GameObject("BoltScripts");
-            child.transform.parent = rig.Rifle.transform;
+            GameObject child = rig.AddChild();
             QuickboltStabilizer bolt = child.AddComponent<QuickboltStabilizer>();
             AimStabilizer aim = child.AddComponent<AimStabilizer>();
 
@@ -137,9 +136,7 @@ namespace Dravirix.Tests
         public void Hotkey_TogglesEnabledSavesItAndDropsTheWindows()
         {
             Rig rig = new Rig();
-            GameObject child = new GameObject("BoltScripts");
-            child.transform.parent = rig.Rifle.transform;
-            QuickboltStabilizer bolt = child.AddComponent<QuickboltStabilizer>();
+            QuickboltStabilizer bolt = rig.AddChild().AddComponent<QuickboltStabilizer>();
             rig.HandBack(Swing);
 
             Host.Frame(0f, KeyCode.F10);
@@ -195,14 +192,8 @@ namespace Dravirix.Tests
             rig.HandBack(Swing);
             rig.Step();
             rig.Swing(0f);
-            int steps = 1;
-            while (PostCycleBuffer.ActiveWindows > 0 && steps < 1000)
-            {
-                rig.Step();
-                steps++;
-            }
             // The window runs 1.3 s (117 steps); the rifle on the latch has caught up at once.
-            Assert.InRange(steps, 117, 118);
+            Assert.InRange(rig.RunOut() + 1, 117, 118);
             Assert.Contains("(hand back from BoltActionRifle_Handle) -> window over, caught up", Host.Log.ToString());
             Assert.Contains("rifle max 2700deg/s", Host.Log.ToString());
         }

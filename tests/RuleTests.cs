@@ -104,14 +104,8 @@ namespace Dravirix.Tests
             Rig rig = new Rig();
             rig.HandBack(10f);
             rig.Rifle.transform.rotation = rig.Right.transform.rotation;
-            int steps = 0;
-            while (PostCycleBuffer.ActiveWindows > 0 && steps < 1000)
-            {
-                rig.Step();
-                steps++;
-            }
             // 1.3 s of window and 0.5 s of tail at 90 steps a second.
-            Assert.InRange(steps, 161, 163);
+            Assert.InRange(rig.RunOut(), 161, 163);
             Assert.Contains("-> window over, tail cap over", Host.Log.ToString());
         }
 
