@@ -19,24 +19,19 @@ namespace BepInEx
     {
         public readonly string GUID;
         public readonly string Name;
-        public readonly string Version;
 
         public BepInPlugin(string guid, string name, string version)
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInProcess : Attribute
     {
-        public readonly string ProcessName;
-
         public BepInProcess(string processName)
         {
-            ProcessName = processName;
         }
     }
 
