@@ -28,9 +28,6 @@ namespace Dravirix
         {
             if (handle == null)
                 return;
-            if (!PostCycleBuffer.TriggerOnBoltClose)
-                return;
-
             bool isClosed = handle.HandleState == BoltActionRifle_Handle.BoltActionHandleState.Forward
                 && handle.HandleRot == BoltActionRifle_Handle.BoltActionHandleRot.Down;
             int id = handle.GetInstanceID();
@@ -41,6 +38,8 @@ namespace Dravirix
             // The state is stored before any early exit, so the next call always compares against
             // this frame's state.
             WasClosed[id] = isClosed;
+            if (!PostCycleBuffer.TriggerOnBoltClose)
+                return;
 
             // Only an open-to-closed transition engages; staying closed or opening does nothing.
             if (!hadPrevious || wasClosed || !isClosed)
