@@ -35,7 +35,7 @@ namespace Dravirix
         /// </summary>
         private static BufferSettings _s;
 
-        /// <summary>Gun rotational-rate cap while holding.</summary>
+        /// <summary>Gun rotational pull while holding.</summary>
         private const float HoldSpringAngular = 14f;
         /// <summary>Gun positional pull while holding.</summary>
         private const float HoldSpringLinear = 12f;
@@ -53,16 +53,16 @@ namespace Dravirix
         {
             // Both springs are capped at the same limits applied again after blending, so a full
             // blend toward a spring cannot exceed the caps.
-            Vector3 spinBill = AngularSpring(obj.transform.rotation, latchRot,
+            Vector3 springSpin = AngularSpring(obj.transform.rotation, latchRot,
                 HoldSpringAngular, _s.MaxAngularSpeed * Mathf.Deg2Rad);
-            Vector3 posBill = LinearSpring(obj.transform.position, latchPos,
+            Vector3 springVelocity = LinearSpring(obj.transform.position, latchPos,
                 HoldSpringLinear, _s.MaxLinearSpeed);
 
             // A multiplier of 1 keeps the physics velocity untouched and 0 replaces it by the
             // spring; for example rotMult 0.25 gives a quarter of the live spin plus three
             // quarters of the spring.
-            Vector3 w = rb.angularVelocity * rotMult + spinBill * (1f - rotMult);
-            Vector3 v = rb.velocity * posMult + posBill * (1f - posMult);
+            Vector3 w = rb.angularVelocity * rotMult + springSpin * (1f - rotMult);
+            Vector3 v = rb.velocity * posMult + springVelocity * (1f - posMult);
 
             // MaxAngularSpeed is in degrees per second while Rigidbody.angularVelocity is in
             // radians per second, hence the Deg2Rad conversion at every cap.
@@ -703,8 +703,8 @@ namespace Dravirix
             if (angle == 0f) return Vector3.zero;
             // The result is in radians per second, matching Rigidbody.angularVelocity; for example
             // a 10 degree error times 14 gives about 2.44 rad/s before the cap.
-            Vector3 spinBill = axis * (angle * Mathf.Deg2Rad) * kp;
-            return BufferMath.ClampMagnitude(spinBill, maxSpeed);
+            Vector3 springSpin = axis * (angle * Mathf.Deg2Rad) * kp;
+            return BufferMath.ClampMagnitude(springSpin, maxSpeed);
         }
 
         private static Vector3 LinearSpring(Vector3 current, Vector3 target, float kp, float maxSpeed)
