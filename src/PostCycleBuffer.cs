@@ -559,12 +559,12 @@ namespace Dravirix
             float flatEnd = w.Duration - Mathf.Max(w.RampOut, 0f);
             if (w.Elapsed <= flatEnd) w.FlatDrift = w.FinalDrift;
 
-            bool trigger = _s.UseTriggerHold && supportHand != null;
-            // The name is inverted: this is true while the support trigger is pressed or when
-            // there is no support hand, and false means the player let go.
-            bool releasedByPlayer = supportHand == null || supportHand.Input.TriggerPressed;
+            bool gateUsed = _s.UseTriggerHold && supportHand != null;
+            // True while the support trigger is pressed or when there is no support hand; false
+            // means the player let go.
+            bool gateHeld = supportHand == null || supportHand.Input.TriggerPressed;
 
-            if (_s.UseTriggerHold && supportHand != null && !releasedByPlayer && w.Elapsed < w.Duration)
+            if (gateUsed && !gateHeld && w.Elapsed < w.Duration)
             {
                 w.EndReason = "support trigger released after " + w.HeldTime.ToString("F2") + "s";
                 // Letting go of the support trigger early jumps straight to the tail instead of
@@ -578,7 +578,7 @@ namespace Dravirix
 
             // Time spent here counts as HeldTime, which is reported when the trigger lets go
             // early.
-            if (BufferMath.HoldActive(trigger, releasedByPlayer, w.Elapsed, w.Duration))
+            if (BufferMath.HoldActive(gateUsed, gateHeld, w.Elapsed, w.Duration))
             {
                 w.HeldTime += dt;
                 ApplyHold(obj, rb, targetPos, targetRot, rotMult, posMult);
