@@ -99,17 +99,17 @@ namespace Dravirix
 
             float ramp = rampOut;
             if (ramp < 0f) ramp = 0f;
-            // Ramp is capped at duration so boostEnd never goes negative. A ramp equal to the
+            // Ramp is capped at duration so flatEnd never goes negative. A ramp equal to the
             // duration starts fading from the first tick.
             if (ramp > duration) ramp = duration;
-            // With duration 1.3, ramp 0.7 and strength 0.95, boostEnd is 0.6. At 0.3 s the result
+            // With duration 1.3, ramp 0.7 and strength 0.95, flatEnd is 0.6. At 0.3 s the result
             // is 0.05, at 0.95 s blend is 0.5 and the result is 0.525, and from 1.3 s on it is 1.
-            float boostEnd = duration - ramp;
+            float flatEnd = duration - ramp;
 
             float blend = 0f;
-            if (ramp > 0f && elapsed > boostEnd)
+            if (ramp > 0f && elapsed > flatEnd)
             {
-                blend = SmoothStep01((elapsed - boostEnd) / ramp);
+                blend = SmoothStep01((elapsed - flatEnd) / ramp);
             }
             return 1f - strength * (1f - blend);
         }

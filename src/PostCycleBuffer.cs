@@ -293,7 +293,7 @@ namespace Dravirix
                 if (_s.Debug)
                 {
                     CalmDownQuickbolt.Logger.LogInfo("[CDQB] foregrip settle released on " + obj.name
-                        + " after " + (now - s.StartTime).ToString("F2") + "s");
+                        + " after " + elapsed.ToString("F2") + "s");
                 }
                 return false;
             }
